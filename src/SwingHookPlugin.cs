@@ -1,13 +1,15 @@
 /*
  * The plug-in's start. The mod loader adds it to a GameObject; Awake binds the settings that the
  * other files read and applies this assembly's Harmony patches (CustomItem.InitPatch and
- * RopePhysics). The assets are read from the folder beside the plug-in assembly.
+ * RopePhysics), and it starts the RopeDrawer. The assets are read from the folder beside the
+ * plug-in assembly.
  */
 using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using UnityEngine;
 
 namespace WhiteKnuckleSwingHook
 {
@@ -42,6 +44,11 @@ namespace WhiteKnuckleSwingHook
             SwingAssist = Config.Bind("Swing", "SwingAssist", 1f, "Part of gravity across the rope added to the swing; 0 turns it off.");
 
             new Harmony(Guid).PatchAll(typeof(SwingHookPlugin).Assembly);
+
+            // Draws the rope and the hook while one is out.
+            var drawer = new GameObject("SwingHook_RopeDrawer");
+            DontDestroyOnLoad(drawer);
+            drawer.AddComponent<RopeDrawer>();
         }
     }
 }

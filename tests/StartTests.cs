@@ -2,6 +2,7 @@ using System.IO;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using WhiteKnuckleSwingHook;
 using Xunit;
 
@@ -14,6 +15,9 @@ public class StartTests
     {
         Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(Paths.ConfigPath, SwingHookPlugin.Guid + ".cfg"), "[Rope]\nReelSpeed = 6.5\n");
+        // A fresh start: the loader's earlier plug-in object, its drawer and its patches go first.
+        foreach (var o in Object.FindObjectsByType<SwingHookPlugin>(FindObjectsSortMode.None)) { Object.Destroy(o.gameObject); }
+        foreach (var o in Object.FindObjectsByType<RopeDrawer>(FindObjectsSortMode.None)) { Object.Destroy(o.gameObject); }
         new Harmony(SwingHookPlugin.Guid).UnpatchAll(SwingHookPlugin.Guid);
 
         new GameObject("BepInEx_Manager").AddComponent<SwingHookPlugin>();
@@ -26,6 +30,7 @@ public class StartTests
         Assert.Single(init.Postfixes);
         Assert.Single(movement.Prefixes);
         Assert.Single(movement.Postfixes);
+        Assert.Single(Object.FindObjectsByType<RopeDrawer>(FindObjectsSortMode.None));
         SwingHookPlugin.ReelSpeed.Value = 4f;
     }
 }

@@ -170,14 +170,15 @@ public class ENT_Player : MonoBehaviour
 
     void FixedUpdate() { Movement(); }
 
-    // Gravity into the velocity, then the controller moves by it; landing stops the fall.
+    // Gravity into the velocity, then the controller moves by it; what a collider stopped is
+    // taken out of the velocity.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Movement()
     {
         vel += GetPlayerGravityVector() * (gravity * gravityMult) * Time.fixedDeltaTime;
+        Vector3 from = transform.position;
         cCon.Move(vel * Time.fixedDeltaTime);
-        Vector3 up = GetPlayerUpVector();
-        if (cCon.grounded && Vector3.Dot(vel, up) < 0f) { vel = Vector3.ProjectOnPlane(vel, up); }
+        vel = (transform.position - from) / Time.fixedDeltaTime;
     }
 }
 

@@ -152,5 +152,13 @@ namespace UnityEngine
         public bool flipX;
     }
 
+    public class LineRenderer : Renderer
+    {
+        Vector3[] positions = new Vector3[0];
+        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
+        public void SetPositions(Vector3[] values) { Array.Copy(values, positions, Math.Min(values.Length, positions.Length)); }
+        public Vector3 GetPosition(int index) => positions[index];
+    }
+
     public class AudioClip : Object { }
 }
