@@ -68,7 +68,11 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T> { Value = defaultValue };
             if (values.TryGetValue(section + "." + key, out string text)) {
-                entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                // A value that can't be read keeps the default, with a warning, as the loader does.
+                try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                catch (FormatException) {
+                    new ManualLogSource("BepInEx").LogWarning($"[{section}] {key} = \"{text}\" can't be read; kept the default {defaultValue}");
+                }
             }
             return entry;
         }
