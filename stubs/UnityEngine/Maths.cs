@@ -71,17 +71,14 @@ namespace UnityEngine
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-        // The rotation that turns forward (+Z) onto the given direction; the host uses it to aim
-        // the camera (stand-in only).
+        // The rotation that turns forward (+Z) onto the given direction with world up kept as up
+        // (a turn about Y, then a tilt about X: no roll); the host uses it to aim the camera
+        // (stand-in only).
         public static Quaternion LookRotation(Vector3 dir)
         {
-            Vector3 f = Vector3.forward, d = dir.normalized;
-            float dot = Vector3.Dot(f, d);
-            if (dot < -0.9999f) { return new Quaternion(0, 1, 0, 0); }
-            Vector3 c = Vector3.Cross(f, d);
-            var q = new Quaternion(c.x, c.y, c.z, 1f + dot);
-            float m = MathF.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-            return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
+            Vector3 d = dir.normalized;
+            float yaw = MathF.Atan2(d.x, d.z) / 2f, pitch = -MathF.Asin(Mathf.Clamp(d.y, -1f, 1f)) / 2f;
+            return new Quaternion(0, MathF.Sin(yaw), 0, MathF.Cos(yaw)) * new Quaternion(MathF.Sin(pitch), 0, 0, MathF.Cos(pitch));
         }
     }
 
