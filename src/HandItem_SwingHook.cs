@@ -180,6 +180,9 @@ namespace WhiteKnuckleSwingHook
         /// </summary>
         internal IReadOnlyList<RopePoint> FlightWraps { get { return flightWraps; } }
 
+        /// <summary>The rope out while the hook flies, from the hand through the wraps to the hook.</summary>
+        internal float FlightLength { get { return flightLength; } }
+
         void Fly(float dt)
         {
             ENT_Player player = ENT_Player.GetPlayer();

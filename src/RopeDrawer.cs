@@ -58,9 +58,11 @@ namespace WhiteKnuckleSwingHook
                 slack.Reset();
                 drawn.AddRange(bends);
             } else {
-                // The free stretch: grip to pivot once latched, last bend to hook in flight.
+                // The free stretch: grip to pivot once latched, last bend to hook in flight, where
+                // it is the rope out less the rope from the hand through the wraps, as Fly holds it.
                 int k = latched ? 0 : bends.Count - 2;
-                float length = latched ? Rope.FreeLength : Vector3.Distance(bends[k], bends[k + 1]);
+                float length = latched ? Rope.FreeLength : hand.FlightLength;
+                for (int i = 1; i <= k; i++) { length -= Vector3.Distance(i == 1 ? Rope.RopeEnd(player) : bends[i - 1], bends[i]); }
                 slack.Step(player, bends[k], bends[k + 1], length, player.GetPlayerUpVector(), Time.deltaTime);
                 drawn.AddRange(bends.GetRange(0, k));
                 slack.AddTo(drawn);

@@ -84,10 +84,8 @@ public class JobTests
     [Fact]
     public void MissedThrowBouncesOffTheCrateAndIsReeledBack()
     {
-        Host host = World.Started();
-        host.Run("look 0 0.1 -1").ToList();
-        host.Run("use").ToList();
-        Assert.True(World.Until(host, () => World.Log.Contains("grapple_latchhit"), 20));
+        Host host = World.Bounced();
+        Assert.Contains("grapple_latchhit", World.Log);
         Assert.Equal(Flying, host.Hand.CurrentState);
         host.Run("sprint").ToList();
         Assert.True(World.Until(host, () => World.Log.Contains("grapple_letgo"), 200));

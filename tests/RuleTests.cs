@@ -126,4 +126,17 @@ public class RuleTests
         host.Frames(1);
         Assert.Same(HookAssets.HeldSprite, sprite.sprite);
     }
+
+    [Fact]
+    public void SlackRopeInFlightHangsBelowTheStraightLine()
+    {
+        Host host = World.Bounced();
+        host.Frames(5);
+        Assert.False(host.Hand.IsTaut);
+        LineRenderer line = Host.RopeLine;
+        Vector3 grip = line.GetPosition(0), hook = line.GetPosition(line.positionCount - 1);
+        Vector3 middle = line.GetPosition(line.positionCount / 2), along = (hook - grip).normalized;
+        Vector3 onLine = grip + along * Vector3.Dot(middle - grip, along);
+        Assert.True(middle.y < onLine.y - 0.1f);
+    }
 }

@@ -30,6 +30,8 @@ static class World
         CL_AssetManager.baseDatabase = null;
         Rope.Detach(Rope.Owner);
         AccessTools.Property(typeof(HandItem_SwingHook), "Active").SetValue(null, null);
+        // One frame of the empty scene, so the drawer hides the rope and hook of the last test.
+        PlayerLoop.RunFrame();
         foreach (string b in new[] { "Jump", "Sprint", "Crouch" }) { InputManager.SetButton(b, false); }
         InputManager.SetVector("Move", Vector2.zero);
         Out = new StringWriter();
@@ -61,6 +63,16 @@ static class World
         host.Camera.transform.forward = new Vector3(0, 1.2f, 1);
         host.Hand.Use();
         Until(host, () => host.Hand.CurrentState == HandItem_SwingHook.State.Latched);
+        return host;
+    }
+
+    // Throws at the loose crate behind and flies until the hook bounces off it.
+    public static Host Bounced()
+    {
+        Host host = Started();
+        host.Camera.transform.forward = new Vector3(0, 0.1f, -1);
+        host.Hand.Use();
+        Until(host, () => Log.Contains("grapple_latchhit"), 20);
         return host;
     }
 
