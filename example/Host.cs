@@ -176,7 +176,7 @@ public class Host
     {
         LineRenderer line = RopeLine;
         string rope = line != null && line.enabled
-            ? $"rope drawn with {line.positionCount} points from {line.GetPosition(0)} through {line.GetPosition(line.positionCount / 2)} to {line.GetPosition(line.positionCount - 1)}"
+            ? $"rope drawn {line.widthMultiplier} wide, {line.textureMode}, with {line.positionCount} points from {line.GetPosition(0)} through {line.GetPosition(line.positionCount / 2)} to {line.GetPosition(line.positionCount - 1)}"
             : "no rope drawn";
         return $"  {rope}, hook model {(HookShown ? "shown" : "hidden")}";
     }

@@ -82,6 +82,9 @@ namespace WhiteKnuckleSwingHook
             rope.transform.SetParent(transform, false);
             line = rope.AddComponent<LineRenderer>();
             line.sharedMaterial = ModelLoader.MakeMaterial(HookAssets.RopeTexture, "SwingHook_Rope");
+            // As thick as the sphere the rope is swept as, and the repeating rope texture tiles along it.
+            line.widthMultiplier = Rope.Thickness * 2f;
+            line.textureMode = LineTextureMode.Tile;
 
             hookModel = new GameObject("SwingHook_Hook");
             hookModel.transform.SetParent(transform, false);

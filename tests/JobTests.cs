@@ -100,6 +100,8 @@ public class JobTests
         LineRenderer line = Host.RopeLine;
         Assert.True(line.enabled);
         Assert.True(line.positionCount > 10);
+        Assert.Equal(2 * Rope.Thickness, line.widthMultiplier);
+        Assert.Equal(LineTextureMode.Tile, line.textureMode);
         host.Hand.TryGetGripOnOverlay(out Vector3 grip);
         Assert.Equal(grip, line.GetPosition(0));
         Assert.Equal(Rope.Anchor, line.GetPosition(line.positionCount - 1));

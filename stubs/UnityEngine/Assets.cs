@@ -152,8 +152,13 @@ namespace UnityEngine
         public bool flipX;
     }
 
+    public enum LineTextureMode { Stretch, Tile }
+
     public class LineRenderer : Renderer
     {
+        // The engine's defaults: a line one unit wide, its texture stretched once along it.
+        public float widthMultiplier = 1f;
+        public LineTextureMode textureMode = LineTextureMode.Stretch;
         Vector3[] positions = new Vector3[0];
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
         public void SetPositions(Vector3[] values) { Array.Copy(values, positions, Math.Min(values.Length, positions.Length)); }
