@@ -51,13 +51,13 @@ namespace WhiteKnuckleSwingHook
             }
 
             var endPosition = Rope.RopeEnd(__instance);
-            var toPivot = endPosition - Rope.Pivot;
-            var distance = toPivot.magnitude;
+            var fromPivot = endPosition - Rope.Pivot;
+            var distance = fromPivot.magnitude;
             var overConstraint = distance - Rope.FreeLength;
             // Overruns under 0.01 m are tolerated.
             if (overConstraint > 0.01f)
             {
-                var direction = toPivot / distance;
+                var direction = fromPivot / distance;
                 // The correction goes through the character controller, so it still collides, and
                 // it is capped at 0.5 m per step: 0.3 m over moves back 0.3 m, and 2 m over moves
                 // back 0.5 m.
@@ -100,25 +100,25 @@ namespace WhiteKnuckleSwingHook
         private static void RemoveStretch(ENT_Player p)
         {
             var endPosition = Rope.RopeEnd(p);
-            var toPivot = endPosition - Rope.Pivot;
-            var distance = toPivot.magnitude;
+            var fromPivot = endPosition - Rope.Pivot;
+            var distance = fromPivot.magnitude;
             // "Over" means past the free length, wrapped segments subtracted.
             if (distance < Rope.FreeLength || distance < 0.0001f)
             {
                 // Inside the free length the rope is slack and velocity is left untouched.
                 return;
             }
-            var direction = toPivot / distance;
+            var direction = fromPivot / distance;
             var velocity = Vel(p);
             // PivotVelocity is scaled by VelocityUnitsPerMetre before being compared with the
             // player's velocity.
-            var pivotNormal = Rope.PivotVelocity * Rope.VelocityUnitsPerMetre;
-            var inward = Vector3.Dot(velocity - pivotNormal, direction);
+            var pivotVelocity = Rope.PivotVelocity * Rope.VelocityUnitsPerMetre;
+            var outward = Vector3.Dot(velocity - pivotVelocity, direction);
             // A positive value means the player moves away from the pivot faster than the pivot
             // itself. Only that component is removed, so motion across the rope is kept.
-            if (inward > 0f)
+            if (outward > 0f)
             {
-                Vel(p) = velocity - direction * inward;
+                Vel(p) = velocity - direction * outward;
             }
         }
     }
