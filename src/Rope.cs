@@ -87,7 +87,7 @@ namespace WhiteKnuckleSwingHook
         /// Factor that RemoveStretch applies to PivotVelocity before comparing it with the player's
         /// velocity field.
         /// </summary>
-        public const float VelocityUnitsPerMetre = 0.0057142857f;
+        public const float VelocityUnitsPerMetre = 1f / 175f;
 
         /// <summary>
         /// Cap on anchor plus corners. TryWrap adds no corner once the cap is reached, and the cap
@@ -106,7 +106,7 @@ namespace WhiteKnuckleSwingHook
 
         // Sphere radius used when sweeping the rope.
         public const float Thickness = 0.04f;
-        public const float WrapOffset = 0.099999994f;
+        public const float WrapOffset = Thickness + 0.06f;
 
         public static HandItem_SwingHook Owner;
         public static readonly List<RopePoint> Points = new List<RopePoint>();
