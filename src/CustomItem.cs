@@ -139,7 +139,7 @@ namespace WhiteKnuckleSwingHook
             if (refSway != null) { CopySway(refSway, sway); }
 
             // The game draws the held item with Item_Hands_Background_Sprite.
-            SpriteRenderer appSprite = refHand.GetComponentsInChildren<SpriteRenderer>(true)
+            SpriteRenderer refSprite = refHand.GetComponentsInChildren<SpriteRenderer>(true)
                 .FirstOrDefault(r => r.name == "Item_Hands_Background_Sprite");
 
             // This name must match HandItem_SwingHook.SpriteChildName, which Awake uses to find
@@ -151,26 +151,26 @@ namespace WhiteKnuckleSwingHook
             // HeldSprite is null when held_hook.png is absent, and the child then shows nothing.
             held.sprite = HookAssets.HeldSprite;
 
-            if (appSprite != null) {
-                Transform appT = appSprite.transform;
-                spriteGo.layer = appT.gameObject.layer;
+            if (refSprite != null) {
+                Transform refSpriteT = refSprite.transform;
+                spriteGo.layer = refSpriteT.gameObject.layer;
                 // Position and rotation are re-expressed relative to the template's root, so the
                 // sprite keeps the same offset under the new root.
-                spriteGo.transform.localPosition = refT.InverseTransformPoint(appT.position);
-                spriteGo.transform.localRotation = Quaternion.Inverse(refT.rotation) * appT.rotation;
+                spriteGo.transform.localPosition = refT.InverseTransformPoint(refSpriteT.position);
+                spriteGo.transform.localRotation = Quaternion.Inverse(refT.rotation) * refSpriteT.rotation;
                 // Local scale is the ratio of world scales per axis, e.g. a sprite at world scale
                 // 0.5 under a root at world scale 2 gets 0.25.
-                Vector3 aScale = refT.lossyScale;
+                Vector3 refScale = refT.lossyScale;
                 spriteGo.transform.localScale = new Vector3(
-                    appT.lossyScale.x / aScale.x,
-                    appT.lossyScale.y / aScale.y,
-                    appT.lossyScale.z / aScale.z);
+                    refSpriteT.lossyScale.x / refScale.x,
+                    refSpriteT.lossyScale.y / refScale.y,
+                    refSpriteT.lossyScale.z / refScale.z);
                 // Material, sorting and flip are copied so the sprite draws in the same order and
                 // facing; flipX also mirrors the grip point in TryGetGripOnOverlay.
-                held.sharedMaterial = appSprite.sharedMaterial;
-                held.sortingLayerID = appSprite.sortingLayerID;
-                held.sortingOrder = appSprite.sortingOrder;
-                held.flipX = appSprite.flipX;
+                held.sharedMaterial = refSprite.sharedMaterial;
+                held.sortingLayerID = refSprite.sortingLayerID;
+                held.sortingOrder = refSprite.sortingOrder;
+                held.flipX = refSprite.flipX;
             } else {
                 SwingHookPlugin.Log.LogWarning("Couldn't read the hand sprite layout; the held sprite may be misplaced.");
             }
@@ -233,10 +233,10 @@ namespace WhiteKnuckleSwingHook
 
             // The box fits the mesh bounds times the same scale, e.g. bounds 1×0.4×0.2 at scale
             // 0.5 give a 0.5×0.2×0.1 box on the root, which lines up with the scaled visual.
-            Bounds ob = HookAssets.HookMesh.bounds;
+            Bounds meshBounds = HookAssets.HookMesh.bounds;
             var box = go.AddComponent<BoxCollider>();
-            box.center = ob.center * s;
-            box.size = ob.size * s;
+            box.center = meshBounds.center * s;
+            box.size = meshBounds.size * s;
 
             // Physics behaves like the barnacle hook's.
             Rigidbody rb = go.AddComponent<Rigidbody>();
