@@ -257,15 +257,15 @@ namespace WhiteKnuckleSwingHook
             // The free stretch from the last fixed bend to the hook is held to the
             // remaining rope length.
             float freeLen = Mathf.Max(0f, flightLength - fixedLen);
-            Vector3 seg2 = end - fixedEnd;
-            float d = seg2.magnitude;
+            Vector3 freeStretch = end - fixedEnd;
+            float d = freeStretch.magnitude;
             // Hysteresis: the rope turns taut at 99% of the free length and stays taut down to
             // 94%, e.g. with 10 free it tightens at 9.9 and slackens below 9.4.
             IsTaut = IsTaut ? d >= freeLen * 0.94f : d >= freeLen * 0.99f;
             if (d > freeLen && d > 0.0001f) {
                 // Past the free length the hook is pulled back onto the sphere of that radius
                 // around fixedEnd.
-                Vector3 radial = seg2 / d;
+                Vector3 radial = freeStretch / d;
                 Vector3 clamped = fixedEnd + radial * freeLen;
 
                 // The rope is inelastic: if the move crosses geometry that the loose
@@ -301,9 +301,9 @@ namespace WhiteKnuckleSwingHook
             // When a taut hook swings back within 0.7 of the nearest corner, that corner becomes
             // the anchor and the remaining wraps go to Rope.
             if (flightWraps.Count > 0 && IsTaut && Vector3.Distance(HookPosition, flightWraps[0].Position) < CatchOnCornerDistance) {
-                RopePoint last = flightWraps[0];
+                RopePoint nearest = flightWraps[0];
                 flightWraps.RemoveAt(0);
-                Latch(last.Position, last.Target, last.Position, hand);
+                Latch(nearest.Position, nearest.Target, nearest.Position, hand);
             }
         }
 
