@@ -200,7 +200,7 @@ namespace WhiteKnuckleSwingHook
             var c = Probe();
             // The radius is reset on every call before the probe is used.
             c.radius = Radius;
-            var n = UnityEngine.Physics.OverlapSphereNonAlloc(p, Radius, overlaps, GameRefs.GrappleMask, QueryTriggerInteraction.Ignore);
+            var n = Physics.OverlapSphereNonAlloc(p, Radius, overlaps, GameRefs.GrappleMask, QueryTriggerInteraction.Ignore);
             var pushed = false;
             for (var i = 0; i < n; i++)
             {
